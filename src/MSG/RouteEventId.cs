@@ -1,0 +1,12 @@
+namespace MSG
+{
+    /// <summary>
+    /// Identifies a routed image operation.
+    /// </summary>
+    enum RouteEventId
+    {
+        Rotation,
+        Mirror,
+        ShowImage
+    }
+}

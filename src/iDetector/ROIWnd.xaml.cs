@@ -1,0 +1,86 @@
+using System;
+using System.Windows;
+
+namespace iDetector
+{
+	/// <summary>
+	/// ROIWnd.xaml 的交互逻辑
+	/// </summary>
+	public partial class ROIWnd : Window
+	{
+		ROIAlgorithm algorithm;
+
+        public ROIResult RoiResult { get { return algorithm.RoiResult; } }
+
+		public ROIWnd()
+		{
+			this.InitializeComponent();
+
+			ShowInTaskbar = false;
+            Owner = Application.Current.MainWindow;
+
+
+            algorithm = new ROIAlgorithm();
+		}
+
+        //for roi window
+        public void SetAreaAvgSvSnr(UInt16[] Gray16ImageData, Point srcStartPos, Point srcEndPos, int nWidth)
+        {
+            // Statistics are computed on a worker thread so large regions do not block the UI;
+            // results are marshalled back through the Dispatcher.
+            new System.Threading.Thread(delegate()
+            {
+                algorithm.SetAreaAvgSvSnr(Gray16ImageData, srcStartPos, srcEndPos, nWidth);
+                UpdateWindowInfo();
+            }).Start();
+
+ 
+        }
+
+        /// <summary>
+        /// 在界面线程中刷新ROI计算结果
+        /// </summary>
+        private void UpdateWindowInfo()
+        {
+            // Invoke blocks the worker until the labels are updated on the UI thread.
+            this.Dispatcher.Invoke(new Action(delegate()
+            {
+                AVGValue.Content = algorithm.RoiResult.AVGValue;
+                SVValue.Content = algorithm.RoiResult.SVValue;
+                SNRValue.Content = algorithm.RoiResult.SNRValue;
+                StartPos.Content = algorithm.RoiResult.StartPos;
+                EndPos.Content = algorithm.RoiResult.EndPos;
+                ROIWidth.Content = algorithm.RoiResult.ROIWidth;
+                ROIHeight.Content = algorithm.RoiResult.ROIHeight;
+            }));
+            
+        }
+
+        //for roi window
+        public void ResetAvgSvSnrValue(UInt16[] Gray16ImageData, int nWidth)
+        {
+            new System.Threading.Thread(delegate()
+            {
+                algorithm.ResetAvgSvSnrValue(Gray16ImageData, nWidth);
+                UpdateWindowInfo();
+            }).Start();
+        }
+
+        public void Clear()
+        {
+            // RoiResult returns a copy of the struct, so this Clear does not change the stored
+            // result; only the labels are reset.
+            algorithm.RoiResult.Clear();
+
+            AVGValue.Content = "0";
+            SVValue.Content = "0";
+            SNRValue.Content = "0";
+            StartPos.Content = "(0, 0)";
+            EndPos.Content = "(0, 0)";
+            ROIWidth.Content = Math.Abs(0);
+            ROIHeight.Content = Math.Abs(0);
+        }
+
+
+	}
+}
