@@ -373,7 +373,7 @@ namespace IMG
             // A zero width or height is ignored and leaves the current painter as it is.
             if (width * height == 0) return;
 
-            PainterType pt = fullpixels ? PainterType.STATIC_TYPE : PainterType.DYNAMIC_TYPE;
+            PainterType pt = fullpixels ? PainterType.StaticImagePainter : PainterType.DynamicImagePainter;
             // The painter is rebuilt only when none exists or the type changes. The old one is
             // deinitialised first.
             if(WriteBitmapQ == null || pt != CurPainterType)

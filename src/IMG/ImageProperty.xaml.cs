@@ -121,7 +121,7 @@ namespace IMG
         #region Core logic
 
         /// <summary>
-        /// DataContext feeds the WindowLevelAndWindowWidth and Cursor bindings in the XAML.
+        /// DataContext feeds the WinWidth, WinLevel, XPos, YPos and GrayValue bindings in the XAML.
         /// </summary>
         public void SetSource(object srcObj)
         {

@@ -412,7 +412,7 @@ namespace iDetector
                 return;
             }
 
-            if (item.ItemType == MapFile.Enum_ItemType.Image)
+            if (item.ItemType == MapFile.Enum_ItemType.eStill)
             {
                 ClosePlayer();
                 if (imageData.ImgData == null)
@@ -752,7 +752,7 @@ namespace iDetector
 
                 mCineSaveCtrl.SetMultiDataSource(tmpFilePath, para, mCine);
                 Cinema.save_error ret = mCineSaveCtrl.StartSave();
-                if (ret != Cinema.save_error.save_err_ok)
+                if (ret != Cinema.save_error.OK)
                 {
                     MessageBox.Show("Save failed!Err=" + ret.ToString());
                 }

@@ -1,6 +1,7 @@
 namespace iDetector
 {
     public delegate void UpdateTiffAttrDelegate(ref TelmeNiaImageData image);
+    public delegate void OneParamAction<T>(T param);
 }
 namespace Cinema
 {
