@@ -1,0 +1,32 @@
+using System.Diagnostics;
+using System.Threading;
+using iDetector;
+using Xunit;
+
+namespace CtrImagePresent.Tests
+{
+    public class TimerTests
+    {
+        [Fact]
+        public void DelayTimerFiresOnceAfterItsLastStart()
+        {
+            int fired = 0;
+            long firedAt = 0;
+            Stopwatch watch = Stopwatch.StartNew();
+            DelayTimer timer = new DelayTimer(200, () =>
+            {
+                firedAt = watch.ElapsedMilliseconds;
+                Interlocked.Increment(ref fired);
+            });
+            timer.Start();
+            Thread.Sleep(100);
+            long lastStart = watch.ElapsedMilliseconds;
+            timer.Start();
+            Thread.Sleep(800);
+            Assert.Equal(1, fired);
+            Assert.True(firedAt >= lastStart + 190, $"fired {firedAt - lastStart} ms after the last start");
+            Assert.True(timer.IsTimerStoped);
+            timer.Close();
+        }
+    }
+}
