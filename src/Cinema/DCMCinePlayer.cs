@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using iDetector;
 
 namespace Cinema
 {
@@ -11,7 +10,7 @@ namespace Cinema
     /// frames. Only the elements needed to find the frames are read; nested sequences are passed
     /// over.
     /// </summary>
-    public class DCMCinePlayer : CinePlayer
+    public class DCMCinePlayer : RAWCinePlayer
     {
         const string ImplicitVRLittleEndian = "1.2.840.10008.1.2";
         const string ExplicitVRLittleEndian = "1.2.840.10008.1.2.1";
@@ -28,10 +27,6 @@ namespace Cinema
         /// Explicit VRs whose length takes 4 bytes after 2 reserved ones.
         /// </summary>
         static readonly string[] LongVRs = { "OB", "OD", "OF", "OL", "OV", "OW", "SQ", "SV", "UC", "UN", "UR", "UT", "UV" };
-
-        private FileStream mStream;
-        private long mPixelOffset;
-        private int mFrameSize;
 
         protected override int Open(string path, int width, int height)
         {
@@ -122,21 +117,6 @@ namespace Cinema
                 }
             }
             return 0;
-        }
-
-        protected override void ReadFrame(int index, TelmeNiaImageData img)
-        {
-            mStream.Position = mPixelOffset + (long)index * mFrameSize;
-            mStream.ReadAtLeast(img.ImgData, Math.Min(img.ImgData.Length, mFrameSize), false);
-        }
-
-        public override void Close()
-        {
-            if (mStream != null)
-            {
-                mStream.Dispose();
-                mStream = null;
-            }
         }
     }
 }

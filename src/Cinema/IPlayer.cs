@@ -110,8 +110,12 @@ namespace Cinema
     /// </summary>
     public class RAWCinePlayer : CinePlayer
     {
-        private FileStream mStream;
-        private int mFrameSize;
+        protected FileStream mStream;
+        /// <summary>
+        /// Where the first frame starts.
+        /// </summary>
+        protected long mPixelOffset;
+        protected int mFrameSize;
 
         protected override int Open(string path, int width, int height)
         {
@@ -127,7 +131,7 @@ namespace Cinema
 
         protected override void ReadFrame(int index, TelmeNiaImageData img)
         {
-            mStream.Position = (long)index * mFrameSize;
+            mStream.Position = mPixelOffset + (long)index * mFrameSize;
             mStream.ReadAtLeast(img.ImgData, System.Math.Min(img.ImgData.Length, mFrameSize), false);
         }
 
