@@ -925,8 +925,8 @@ namespace IMG
             if (ImageArea != null)
             {
                 // Focus lets the Grid receive the F3 and F4 keys.
-                ImageArea.Focus();
                 ImageArea.Focusable = true;
+                ImageArea.Focus();
             }
             m_bMouseDown = true;
             // Only the first click of a double-click sets the drag anchor.
