@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO.MemoryMappedFiles;
-using System.Text;
 using iDetector;
 
 namespace MapFile
@@ -19,15 +18,14 @@ namespace MapFile
     /// <summary>
     /// The image list's frames in one memory-mapped area of equal slots. Entries keep the list's
     /// item order: a full map drops entry 0 to append, as the list drops its item 0. A slot holds
-    /// the entry's type, size, bytes per pixel, Params, a cine entry's path and a still's pixels.
-    /// The area has no name, since named maps exist only on Windows.
+    /// the entry's type, size, bytes per pixel, Params and a still's pixels; a cine entry's path
+    /// stays with its list item. The area has no name, since named maps exist only on Windows.
     /// </summary>
     public class MapFileMgr
     {
         const int HeadSize = 16;
         const int ParamsSize = 2048;
-        const int PathSize = 1024;
-        const int PixelsOffset = HeadSize + ParamsSize + PathSize;
+        const int PixelsOffset = HeadSize + ParamsSize;
 
         private MemoryMappedFile mMap;
         private MemoryMappedViewAccessor mView;
@@ -59,12 +57,12 @@ namespace MapFile
 
         public void SaveImageToFile(TelmeNiaImageData image)
         {
-            WriteEntry(NewEntry(), Enum_ItemType.eStill, image.ImgData, image.nWidth, image.nHeight, image.nBytesPerPixel, image.Params, null);
+            WriteEntry(NewEntry(), Enum_ItemType.eStill, image.ImgData, image.nWidth, image.nHeight, image.nBytesPerPixel, image.Params);
         }
 
         public void SaveImageToFile(int width, int height, string path)
         {
-            WriteEntry(NewEntry(), Enum_ItemType.eCine, null, width, height, 0, null, path);
+            WriteEntry(NewEntry(), Enum_ItemType.eCine, null, width, height, 0, null);
         }
 
         /// <summary>
@@ -78,7 +76,7 @@ namespace MapFile
             }
             if (index >= 0 && index < mEntries.Count)
             {
-                WriteEntry(mEntries[index], Enum_ItemType.eStill, data, width, height, 2, param, null);
+                WriteEntry(mEntries[index], Enum_ItemType.eStill, data, width, height, 2, param);
             }
         }
 
@@ -178,7 +176,7 @@ namespace MapFile
             return slot;
         }
 
-        private void WriteEntry(int slot, Enum_ItemType type, byte[] data, int width, int height, int bytesPerPixel, TelmeNiaVariantMapItem[] param, string path)
+        private void WriteEntry(int slot, Enum_ItemType type, byte[] data, int width, int height, int bytesPerPixel, TelmeNiaVariantMapItem[] param)
         {
             if (slot < 0)
             {
@@ -190,12 +188,6 @@ namespace MapFile
             mView.Write(offset + 8, height);
             mView.Write(offset + 12, bytesPerPixel);
             mView.WriteArray(offset + HeadSize, TelmeNiaImageData.PackParams(param, ParamsSize), 0, ParamsSize);
-            byte[] pathBytes = new byte[PathSize];
-            if (path != null)
-            {
-                Encoding.UTF8.GetBytes(path, 0, System.Math.Min(path.Length, PathSize / 4), pathBytes, 0);
-            }
-            mView.WriteArray(offset + HeadSize + ParamsSize, pathBytes, 0, PathSize);
             if (data != null)
             {
                 mView.WriteArray(offset + PixelsOffset, data, 0, System.Math.Min(data.Length, mEachSize));
