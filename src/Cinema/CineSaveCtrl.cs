@@ -125,17 +125,20 @@ namespace Cinema
                 mReader.Close();
                 return;
             }
-            // A null buffer makes DoSave use the file reader path instead of live data.
+            // A null buffer makes DoSave use the file reader path instead of live data. StartSave
+            // returns when the save has ended, and the reader is closed then.
             mSrcParams = null;
             StartSave();
+            mReader.Close();
         }
 
         private void DoSaveAsOtherFormatFile()
         {
             int startIndex = Math.Max(0, mRangePara.startIndex);
-            // Here the end is exclusive. For example, a start of 2 and an end of 5 saves frames 2,
-            // 3 and 4.
-            int endIndex = Math.Min(totalFrmaeNumber, mRangePara.endIndex);
+            // The end index is inclusive, as on the live path, so 1 is added unless it reaches the
+            // frame count. For example, a start of 2 and an end of 4 saves frames 2, 3 and 4.
+            int endIndex = mRangePara.endIndex >= totalFrmaeNumber ? totalFrmaeNumber
+                                                                   : (mRangePara.endIndex + 1);
             // The reader is sequential only, so frames before the start are read and discarded to
             // reach the start position.
             for (int i = 0; i < startIndex; i++)
@@ -144,16 +147,16 @@ namespace Cinema
             }
             for (int i = startIndex; i < endIndex; i++) { 
                 // This is written from the worker thread and only read by the timer callback. The
-                // shown total is the range length, not the source count.
-                mCurProgress = string.Format("Saving image to {0}:{1}/{2}",mDstPath,i,endIndex-startIndex);
+                // shown count and total are within the range, not the source.
+                mCurProgress = string.Format("Saving image to {0}:{1}/{2}",mDstPath,i-startIndex,endIndex-startIndex);
                 mReader.ReadNextImage(ref image);
                 try
                 {
                     mCineSave.DoSave(ref image);
                 }
                 catch {
-                    // The first failed write ends the loop quietly, without raising an error.
-                    break;
+                    // The first failed write ends the save, and SaveImage shows and logs the error.
+                    throw;
                 }
             }
         }
@@ -189,6 +192,7 @@ namespace Cinema
 
             mSrcParams = null;
             StartSave();
+            mReader.Close();
         }
 
         private void SaveImageThread()
@@ -304,8 +308,8 @@ namespace Cinema
                     catch 
                     {
                         // A failed write stops the save. The data written so far is still
-                        // finalized by StopSave.
-                        return;
+                        // finalized by StopSave, and SaveImage shows and logs the error.
+                        throw;
                     }
                 }
             }
@@ -366,7 +370,6 @@ namespace Cinema
             
             extName = mDstPath.Substring(mDstPath.LastIndexOf(".") + 1,
                                                   mDstPath.Length - mDstPath.LastIndexOf(".") - 1);
-            // With no live buffer, nothing is written on this path.
             if (mSrcParams != null)
             {
                 TelmeNiaImageData image = new TelmeNiaImageData(mSrcParams.ImgWidth, mSrcParams.ImgHeight, 2);
@@ -388,7 +391,25 @@ namespace Cinema
                     }
                     catch
                     {
-                        break;
+                        // A failed file stops the save, and SaveToMutilFile shows and logs the error.
+                        throw;
+                    }
+                }
+            }
+            else
+            {
+                // Without a live buffer the reader supplies the frames, over the same range as a
+                // conversion to one file.
+                int startIndex = Math.Max(0, mRangePara.startIndex);
+                int endIndex = mRangePara.endIndex >= totalFrmaeNumber ? totalFrmaeNumber
+                                                                       : (mRangePara.endIndex + 1);
+                for (int i = 0; i < endIndex; i++)
+                {
+                    mReader.ReadNextImage(ref image);
+                    if (i >= startIndex)
+                    {
+                        mCurProgress = string.Format("Saving image to {0}:{1}/{2}", mDstPath, i - startIndex, endIndex - startIndex);
+                        FileSave.Save(string.Format("{0}-{2}.{1}", saveDir, extName, i + 1), image);
                     }
                 }
             }

@@ -107,6 +107,7 @@ namespace IMG
                 if (freespace <= imagesize)
                 {
                     MessageBox.Show("No enough space!");
+                    return;
                 }
                 try
                 {

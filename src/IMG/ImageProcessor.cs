@@ -55,11 +55,11 @@ namespace IMG
                 int nLoop = nWidth / nAfeSize - 1;
                 int nGap=0;
                 // For this one width and chip size, the first and last columns are nGap pixels
-                // wide and the loop gets two more steps.
+                // wide around eight full columns, so the loop gets one more step.
                 if (nWidth == 2448 && nAfeSize==256)
                 {
                     nGap=200;
-                    nLoop+=2;
+                    nLoop+=1;
                 }
                 else if (nWidth % nAfeSize != 0)
                 {
@@ -334,10 +334,17 @@ namespace IMG
             {
                 Array.Copy(OriGray16ImgBuffer, OriGray16BackBuffer, OriGray16ImgBuffer.Length);
             }
-            // LockerLut keeps SetWindow from rebuilding the table in the middle of a lookup.
+            // LockerLut keeps SetWindow from rebuilding the table in the middle of a lookup. An
+            // 8-bit frame was only widened, so its values are shown as they are.
             lock(LockerLut)
             {
-                lut.GetLUTResult(OriGray16BackBuffer, mGray8Data);
+                if (bDispDefect)
+                {
+                    for (int i = 0; i < mGray8Data.Length; i++)
+                        mGray8Data[i] = (byte)OriGray16BackBuffer[i];
+                }
+                else
+                    lut.GetLUTResult(OriGray16BackBuffer, mGray8Data);
             }
                 
 
@@ -694,9 +701,9 @@ namespace IMG
             ///Move the image potion by scale offset.
             TranslateTransform translate = (m_ResGroup.Children[1]) as TranslateTransform;
             // Shifts the image so the point under the pointer stays roughly in place. While
-            // mirrored, scaleOff is negative, so the Y correction is negated to match the positive
-            // ScaleY.
-            translate.X += scaleOff * (scale.CenterX - point.X);
+            // mirrored, scaleOff is negative, so both corrections are negated and the pan moves
+            // the same way as without the mirror.
+            translate.X += (scale.ScaleX > 0 ? scaleOff : -scaleOff) * (scale.CenterX - point.X);
             if (scale.ScaleX > 0)
                 translate.Y += scaleOff * (scale.CenterY - point.Y);
             else

@@ -99,12 +99,14 @@ namespace IMG
             AImageCompress.TPicRegion src = new AImageCompress.TPicRegion() { stride = width, height = height, width = width, pdata =mRawData };
             compressor.PicZoom(ref dstRegion, src);
 
-            // BackBuffer may only be written between Lock and Unlock. AddDirtyRect marks the whole
+            // BackBuffer may only be written between Lock and Unlock. Its rows may be padded, so
+            // each row goes to its own BackBufferStride offset. AddDirtyRect marks the whole
             // frame for redraw.
             mWriteBitmap.Lock();
             try
             {
-                Marshal.Copy(dstRegion.pdata, 0, mWriteBitmap.BackBuffer, dstRegion.width * dstRegion.height);
+                for (int y = 0; y < dstRegion.height; y++)
+                    Marshal.Copy(dstRegion.pdata, y * dstRegion.stride, mWriteBitmap.BackBuffer + y * mWriteBitmap.BackBufferStride, dstRegion.width);
                 mWriteBitmap.AddDirtyRect(mImgRect);
             }
             finally
@@ -114,12 +116,15 @@ namespace IMG
         }
 
         /// <summary>
-        /// Releases the compressor, the destination pixels and both queued bitmaps.
+        /// Releases the compressor, the destination pixels and both queued bitmaps, so a later
+        /// InitCompressor makes them again at any size.
         /// </summary>
         public void Deinit()
         {
             compressor = null;
             dstRegion.pdata = null;
+            mImgRect = Int32Rect.Empty;
+            mWriteBitmap = null;
             mWriteBitmapQueue[0] = null;
             mWriteBitmapQueue[1] = null;
             GC.Collect();

@@ -461,6 +461,7 @@ namespace iDetector
             ImagePropPanel.SetSource(null);
             ReceiveImageTimer.Dispose();
             CalcFpsTimer.Dispose();
+            AutoAdjustWLWWTimer.Dispose();
             MonitorTimer.Dispose();
             if (mProcessProxy != null)
             {
@@ -937,8 +938,8 @@ namespace iDetector
                     MessageBox.Show("TempFile open failed!");
                 }));
             }
-            // StartPlay needs this box. Without a prior StartStoreCineData, playback never starts
-            // automatically.
+            // StartPlay needs this box and drops it once used. Without a StartStoreCineData before
+            // each EnterCinePlayMode, playback never starts automatically.
             mergeImageMsgBox = new Cinema.MsgBoxWnd("store");
         }
 
@@ -1005,7 +1006,9 @@ namespace iDetector
                 StopStoreCineData();
                 this.Dispatcher.Invoke(new Action(() =>
                 {
+                    // A closed box cannot be shown again, so it is dropped with its recording.
                     mergeImageMsgBox.Close();
+                    mergeImageMsgBox = null;
                     if (StartPlayCine(mCinemaFilePath, imgWidth, imgHeight))
                     {
                         CollapsedFpsAndFramesGrid(true);

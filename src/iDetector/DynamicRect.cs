@@ -47,6 +47,7 @@ namespace iDetector
 
         protected Point mStartPosToImageView;
         protected Point mEndPosToImageView;
+        protected double mImageScale;
 
         public void SetBoundInImageData(Point start, Point end)
         {
@@ -91,11 +92,11 @@ namespace iDetector
         }
 
         /// <summary>
-        /// Redraws with the last end point so the rectangle follows a window resize.
+        /// Redraws with the last end point and scale so the rectangle follows a window resize.
         /// </summary>
         public void SetRectBoundForWindowSizeChange(Point curImageViewOffset, double curViewWidth, double curViewHeight)
         { 
-            SetRectBound(curImageViewOffset, mEndPosToImageView, curViewWidth, curViewHeight);
+            SetRectBound(curImageViewOffset, mEndPosToImageView, curViewWidth, curViewHeight, mImageScale);
         }
         
         /// <summary>
@@ -172,7 +173,9 @@ namespace iDetector
         /// <param name="imageScale"></param>
         public override void SetRectBound(Point curImageViewOffset, Point endPosToImageView, double curViewWidth, double curViewHeight, double imageScale = 0)
         {
-            // The base call receives scale 0 because the scale only affects the label offset.
+            // The base call receives scale 0 because the scale only affects the label offset,
+            // which is kept for redraws on resize.
+            mImageScale = imageScale;
             base.SetRectBound(curImageViewOffset, endPosToImageView, curViewWidth, curViewHeight, 0);
             double annotation_offsetX;
             double annotation_offsetY;

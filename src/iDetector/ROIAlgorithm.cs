@@ -35,9 +35,9 @@ namespace iDetector
 		private ROIResult mRoiResult;
 		private Point mStartPos;
 		private Point mEndPos;
-        public ROIResult RoiResult
+        public ref ROIResult RoiResult
 		{
-			get { return mRoiResult; }
+			get { return ref mRoiResult; }
 		}
 		
 		//for roi window
@@ -107,11 +107,11 @@ namespace iDetector
                 }
             }
             // Sample deviation divides by count minus one; a single pixel gives 0/0 = NaN, which
-            // fails the <= 0 test and falls through to the SNR branch.
+            // counts as no deviation, like 0.
             dSV = System.Math.Sqrt(dSV / (nCount - 1));
 
             //compute SNR
-            if (dSV <= 0)
+            if (double.IsNaN(dSV) || dSV <= 0)
             {
                 dSNR = 0;
                 dSV = 0;

@@ -9,6 +9,8 @@ namespace iDetector
 	public partial class ROIWnd : Window
 	{
 		ROIAlgorithm algorithm;
+        // The last queued statistics update; each new one runs after it.
+        System.Threading.Tasks.Task mLastUpdate = System.Threading.Tasks.Task.CompletedTask;
 
         public ROIResult RoiResult { get { return algorithm.RoiResult; } }
 
@@ -27,12 +29,13 @@ namespace iDetector
         public void SetAreaAvgSvSnr(UInt16[] Gray16ImageData, Point srcStartPos, Point srcEndPos, int nWidth)
         {
             // Statistics are computed on a worker thread so large regions do not block the UI;
-            // results are marshalled back through the Dispatcher.
-            new System.Threading.Thread(delegate()
+            // results are marshalled back through the Dispatcher. Updates run one after another
+            // in call order, so they never mix and the newest one is shown last.
+            mLastUpdate = mLastUpdate.ContinueWith(delegate
             {
                 algorithm.SetAreaAvgSvSnr(Gray16ImageData, srcStartPos, srcEndPos, nWidth);
                 UpdateWindowInfo();
-            }).Start();
+            });
 
  
         }
@@ -59,17 +62,17 @@ namespace iDetector
         //for roi window
         public void ResetAvgSvSnrValue(UInt16[] Gray16ImageData, int nWidth)
         {
-            new System.Threading.Thread(delegate()
+            mLastUpdate = mLastUpdate.ContinueWith(delegate
             {
                 algorithm.ResetAvgSvSnrValue(Gray16ImageData, nWidth);
                 UpdateWindowInfo();
-            }).Start();
+            });
         }
 
         public void Clear()
         {
-            // RoiResult returns a copy of the struct, so this Clear does not change the stored
-            // result; only the labels are reset.
+            // RoiResult returns a reference to the stored struct, so this clears the stored
+            // result as well as the labels.
             algorithm.RoiResult.Clear();
 
             AVGValue.Content = "0";

@@ -27,6 +27,14 @@ namespace CtrImagePresent.Tests
             TelmeNiaImageData again = new TelmeNiaImageData(Width, Height, 2);
             proxy.ProcessImage(again.ImgData, 1);
             Assert.Equal(Frames.Pixels(first), Frames.Pixels(again));
+
+            // Playback of another frame size caches whole frames of that size.
+            proxy.ResetParams(Width * 2, Height);
+            TelmeNiaImageData wide = Frames.Make(Width * 2, Height, 300);
+            proxy.ProcessImage(wide.ImgData, 1);
+            TelmeNiaImageData wideAgain = new TelmeNiaImageData(Width * 2, Height, 2);
+            proxy.ProcessImage(wideAgain.ImgData, 1);
+            Assert.Equal(Frames.Pixels(wide), Frames.Pixels(wideAgain));
             proxy.Close();
         }
 

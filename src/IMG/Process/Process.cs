@@ -52,8 +52,8 @@ namespace IMG.Process
         private int prevIndex;
         private ProcessedCoeff InnerProcessCoeff;
         /// <summary>
-        /// Native result code, where 0 means ready. 4005 is the state before any initialisation and
-        /// 4006 means the init call threw.
+        /// Native result code, where 0 means ready. 4005 is the state before any initialisation or
+        /// after Dispose, and 4006 means the init call threw.
         /// </summary>
         private int mHasPostProcessModule = 4005;
 
@@ -165,10 +165,14 @@ namespace IMG.Process
         public override void Dispose()
         {
             // Native teardown errors are swallowed, and the decorated chain is not disposed here.
+            // Only an initialised module is released, once; processing then waits for
+            // InitCorrParams to initialise it again.
             try
             {
                 //释放内存 前级/底层
-                PostProcess.UninitializeDynamicProcessingByPreviousFrames();
+                if (mHasPostProcessModule == 0)
+                    PostProcess.UninitializeDynamicProcessingByPreviousFrames();
+                mHasPostProcessModule = 4005;
             }
             catch
             {
@@ -345,7 +349,7 @@ namespace IMG.Process
             // passes through. With c = 0.5 at frame 1, n = 0.5 and n1 ≈ 0.667. c must stay
             // strictly between 0 and 1, which DoDenoise.Init enforces, or 1 - c divides by zero.
             double n = Coeff * (1 - Math.Pow(Coeff, Math.Min(frameIndex, 4))) / (1 - Coeff);
-            double n1 = (1 - Coeff) / (1 - Math.Pow(Coeff, Math.Min(frameIndex + 1, 4)));
+            double n1 = (1 - Coeff) / (1 - Math.Pow(Coeff, Math.Min(frameIndex, 4) + 1));
             if (frameIndex == 0)
             {
                 Array.Clear(PreviousBuffer, 0, data.Length);
@@ -401,9 +405,12 @@ namespace IMG.Process
 
                 int hr = PostProcess.InitializeOfflineCorrection(ref mPrevOfflineParam, ptr);
 
-                // On failure, the previous instance pointer stays in use.
+                // On failure, the previous instance pointer stays in use; on success the previous
+                // instance is released first.
                 if (hr == 0)
                 {
+                    if (this.mInstancePtr != IntPtr.Zero)
+                        PostProcess.UninitializeOfflineCorrection(this.mInstancePtr);
                     this.mInstancePtr = handle.TargetAddr;
                 }
 

@@ -185,7 +185,8 @@ namespace IMG.Process
         #endregion
 
         /// <summary>
-        /// Disposes processors but keeps them in the list; Close also clears the list.
+        /// Disposes processors but keeps them in the list, idle until they are initialised again,
+        /// as ResetParams does; Close also clears the list.
         /// </summary>
         public void Dispose()
         {
@@ -309,6 +310,8 @@ namespace IMG.Process
             // state is left as is.
             if (processors.Count != 0)
             { 
+                // The cache file is made for frames of the new size.
+                eachFrameSize = imgWidth * imgHeight * 2;
                 if (DenoiseProcessor != null)
                 {
                     DenoiseProcessor.Reset(imgWidth * imgHeight * 2);
