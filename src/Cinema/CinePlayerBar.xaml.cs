@@ -124,7 +124,7 @@ namespace Cinema
             mPlayerCtrl.HandleEvent(Enum_PlayerEvent.Player_SlowPlay);
         }
 
-        private void FordwardBtn_Click(object sender, RoutedEventArgs e)
+        private void ForwardBtn_Click(object sender, RoutedEventArgs e)
         {
             mPlayerCtrl.HandleEvent(Enum_PlayerEvent.Player_FastPlay);
         }

@@ -26,7 +26,7 @@ namespace Cinema
         private Boolean mSaveToOneFile;
         //用于保存为其他格式文件
         private TelmeNiaImageData image;
-        private int totalFrmaeNumber;
+        private int totalFrameNumber;
         private MMTimer mTimer;
         //为了线程安全，保存进度，由MMTimer定时刷新到UI
         private string mCurProgress;
@@ -118,9 +118,9 @@ namespace Cinema
             image.Params[2] = new TelmeNiaVariantMapItem() { nMapKey = 258 };
             image.Params[2].varMapVal.vt = TELMENIA_VAR_TYPE.TELMENIA_VAR_INT;
             image.Params[2].varMapVal.val.nVal = 16;
-            totalFrmaeNumber = mReader.InitParas(srcPath, imgWidth, imgHeight);
+            totalFrameNumber = mReader.InitParas(srcPath, imgWidth, imgHeight);
             // A source with no frames is closed and the save is never started.
-            if (totalFrmaeNumber == 0)
+            if (totalFrameNumber == 0)
             {
                 mReader.Close();
                 return;
@@ -137,7 +137,7 @@ namespace Cinema
             int startIndex = Math.Max(0, mRangePara.startIndex);
             // The end index is inclusive, as on the live path, so 1 is added unless it reaches the
             // frame count. For example, a start of 2 and an end of 4 saves frames 2, 3 and 4.
-            int endIndex = mRangePara.endIndex >= totalFrmaeNumber ? totalFrmaeNumber
+            int endIndex = mRangePara.endIndex >= totalFrameNumber ? totalFrameNumber
                                                                    : (mRangePara.endIndex + 1);
             // The reader is sequential only, so frames before the start are read and discarded to
             // reach the start position.
@@ -183,8 +183,8 @@ namespace Cinema
             }
 
             image = new TelmeNiaImageData(imgWidth, imgHeight, 2);
-            totalFrmaeNumber = mReader.InitParas(srcPath, imgWidth, imgHeight);
-            if (totalFrmaeNumber == 0)
+            totalFrameNumber = mReader.InitParas(srcPath, imgWidth, imgHeight);
+            if (totalFrameNumber == 0)
             {
                 mReader.Close();
                 return;
@@ -206,7 +206,7 @@ namespace Cinema
             else
             {
                 
-                SaveToMutilFile();
+                SaveToMultiFile();
             }
         }
 
@@ -320,7 +320,7 @@ namespace Cinema
         }
 
         //保存为多个文件
-        private  void SaveToMutilFile()
+        private  void SaveToMultiFile()
         {
             try
             {
@@ -391,7 +391,7 @@ namespace Cinema
                     }
                     catch
                     {
-                        // A failed file stops the save, and SaveToMutilFile shows and logs the error.
+                        // A failed file stops the save, and SaveToMultiFile shows and logs the error.
                         throw;
                     }
                 }
@@ -401,7 +401,7 @@ namespace Cinema
                 // Without a live buffer the reader supplies the frames, over the same range as a
                 // conversion to one file.
                 int startIndex = Math.Max(0, mRangePara.startIndex);
-                int endIndex = mRangePara.endIndex >= totalFrmaeNumber ? totalFrmaeNumber
+                int endIndex = mRangePara.endIndex >= totalFrameNumber ? totalFrameNumber
                                                                        : (mRangePara.endIndex + 1);
                 for (int i = 0; i < endIndex; i++)
                 {

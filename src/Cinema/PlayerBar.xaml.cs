@@ -123,18 +123,18 @@ namespace Cinema
         /// </summary>
         private void PlayBtn_Checked(object sender, RoutedEventArgs e)
         {
-			var tggleBtn = sender as System.Windows.Controls.Primitives.ToggleButton;
+			var toggleBtn = sender as System.Windows.Controls.Primitives.ToggleButton;
 			// IsChecked is false only when the click turned playback off. Any other state,
 			// including a null third state, starts playback.
-			if (tggleBtn.IsChecked == false && tggleBtn.IsChecked != null)
+			if (toggleBtn.IsChecked == false && toggleBtn.IsChecked != null)
 			{
 				mPlayerCtrl.HandleEvent(Enum_PlayerEvent.Player_Stop);
-				tggleBtn.Content = "Play";
+				toggleBtn.Content = "Play";
 			}
 			else
 			{
 				mPlayerCtrl.HandleEvent(Enum_PlayerEvent.Player_Start);
-				tggleBtn.Content = "Stop";
+				toggleBtn.Content = "Stop";
 			}
         }
 
@@ -180,7 +180,7 @@ namespace Cinema
         /// <summary>
         /// 发送事件至 CinePlayerCtrl-->HandleEvent
         /// </summary>
-        private void FordwardBtn_Click(object sender, RoutedEventArgs e)
+        private void ForwardBtn_Click(object sender, RoutedEventArgs e)
         {
             mPlayerCtrl.HandleEvent(Enum_PlayerEvent.Player_FastPlay);
         }

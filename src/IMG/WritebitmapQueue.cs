@@ -35,7 +35,7 @@ namespace IMG
         {
             if (compressor == null)
             {
-                compressor = ImageCompressFactory.CrateCompressor();
+                compressor = ImageCompressFactory.CreateCompressor();
             }
             // The destination region is rebuilt only when the frame size changes, and it always
             // matches the frame size.

@@ -1088,7 +1088,7 @@ namespace iDetector
                 // Stepping forward once shows the first frame right away. The processor parameters
                 // are reset on the first displayed frame.
                 mCinePlayCtrl.HandleEvent(Cinema.Enum_PlayerEvent.Player_StepForward);
-                mProcessProxy.ResetCorrectionOpotion();
+                mProcessProxy.ResetCorrectionOption();
                 IsNeedResetProcessParams = true;
             }
             return ret;

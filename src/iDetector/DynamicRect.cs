@@ -59,7 +59,7 @@ namespace iDetector
         /// Must be called before SetRectBound or SetRectBorder; those return early while the
         /// geometry or path is still null.
         /// </summary>
-        public virtual void Init(Point startPosToImageView, double pyhViewWidth, double pyhViewHeight)
+        public virtual void Init(Point startPosToImageView, double phyViewWidth, double phyViewHeight)
         {
             ROIRectGeometry = new RectangleGeometry();
             ROIViewPath = new Path();
@@ -71,8 +71,8 @@ namespace iDetector
             ROIRectGeometry.Rect = new Rect(0, 0, 0, 0); ;
 
             mStartPosToImageView = startPosToImageView;
-            mBaseImageViewWidth = pyhViewWidth;
-            mBaseImageViewHeight = pyhViewHeight;
+            mBaseImageViewWidth = phyViewWidth;
+            mBaseImageViewHeight = phyViewHeight;
         }
 
         /// <summary>
@@ -103,13 +103,13 @@ namespace iDetector
         /// The width-to-pixels ratio applies only at scale 5 and above; below that the thickness
         /// steps through 10, 5 and 1 so the border stays visible when zoomed out.
         /// </summary>
-        public void SetRectBorder(double imageScale,double pyhViewWidth, int imageWidth)
+        public void SetRectBorder(double imageScale,double phyViewWidth, int imageWidth)
         {
             if (ROIViewPath == null)
             {
                 return;
             }
-            ROIViewPath.StrokeThickness = pyhViewWidth/imageWidth;
+            ROIViewPath.StrokeThickness = phyViewWidth/imageWidth;
             if (imageScale < 0.5)
             {
                 ROIViewPath.StrokeThickness = 10;
@@ -155,9 +155,9 @@ namespace iDetector
 
         private double LabelFontSize;
 
-        public override void Init(Point startPosToImageView, double pyhViewWidth, double pyhViewHeight)
+        public override void Init(Point startPosToImageView, double phyViewWidth, double phyViewHeight)
         {
-            base.Init(startPosToImageView, pyhViewWidth, pyhViewHeight);
+            base.Init(startPosToImageView, phyViewWidth, phyViewHeight);
             AnnotationLabel = new Label { Foreground = Brushes.White }; ;
             LabelFontSize = AnnotationLabel.FontSize;
             this.Children.Add(AnnotationLabel);
@@ -275,10 +275,10 @@ namespace iDetector
         /// Keeps the created rectangle, so the other methods require CreatePainter to have been
         /// called first.
         /// </summary>
-        public virtual DynamicRect CreatePainter(bool hasAnnotation, Point startPosToImageView, double pyhViewWidth, double pyhViewHeight)
+        public virtual DynamicRect CreatePainter(bool hasAnnotation, Point startPosToImageView, double phyViewWidth, double phyViewHeight)
         {
             mDynamicRect = hasAnnotation ? new DynamicRectWithLabel() : new DynamicRect();
-            mDynamicRect.Init(startPosToImageView, pyhViewWidth, pyhViewHeight);
+            mDynamicRect.Init(startPosToImageView, phyViewWidth, phyViewHeight);
             return mDynamicRect;
         }
 
@@ -287,9 +287,9 @@ namespace iDetector
             mDynamicRect.SetRectBound(curImageViewOffset, endPosToImageView, curViewWidth, curViewHeight, imageScale);
         }
 
-        public void SetRectBorder(double imageScale, double pyhViewWidth, int imageWidth)
+        public void SetRectBorder(double imageScale, double phyViewWidth, int imageWidth)
         {
-            mDynamicRect.SetRectBorder(imageScale, pyhViewWidth, imageWidth);
+            mDynamicRect.SetRectBorder(imageScale, phyViewWidth, imageWidth);
         }
 
         public void UpdateCommitment(string info, double imageScale)

@@ -62,7 +62,7 @@ namespace iDetector
 
     public static class ImageCompressFactory
     {
-        public static AImageCompress CrateCompressor()
+        public static AImageCompress CreateCompressor()
         {
             return new ImageCompress();
         }

@@ -32,8 +32,8 @@ namespace iDetector
 
         public bool EnableAutoAdjust
         {
-            get { return xAtuoAjust.IsChecked == true ? true : false; }
-            set { xAtuoAjust.IsChecked = value; }
+            get { return xAutoAdjust.IsChecked == true ? true : false; }
+            set { xAutoAdjust.IsChecked = value; }
         }
 
         public bool IsCancel;

@@ -71,7 +71,7 @@ namespace CtrImagePresent.Tests
             {
                 pixels[i] = (byte)(10 * i);
             }
-            AImageCompress compressor = ImageCompressFactory.CrateCompressor();
+            AImageCompress compressor = ImageCompressFactory.CreateCompressor();
             AImageCompress.TPicRegion src = new AImageCompress.TPicRegion() { stride = 4, width = 4, height = 4, pdata = pixels };
             AImageCompress.TPicRegion small = new AImageCompress.TPicRegion() { stride = 2, width = 2, height = 2, pdata = new byte[4] };
             compressor.PicZoom(ref small, src);

@@ -74,10 +74,10 @@ namespace IMG.Process
             // superposition. So the chain runs noise reduction first and superposition after it.
             if (curCoeff.enableSuperostion)
             {
-                MultiframeSuperpostion superpostion = new MultiframeSuperpostion();
-                superpostion.Init(curCoeff.maxAddFrames, framesize);
-                superpostion.Decorate(Processor);
-                Processor = superpostion;
+                MultiframeSuperposition superposition = new MultiframeSuperposition();
+                superposition.Init(curCoeff.maxAddFrames, framesize);
+                superposition.Decorate(Processor);
+                Processor = superposition;
             }
             else
             {
@@ -103,7 +103,7 @@ namespace IMG.Process
             tempBuffer = new ushort[framesize / 2];
 
             //只有进行了帧叠加 或 递归降噪的处理，检查系数状态，对确实发生了改变的，进行相应处理
-            if (Processor is MultiframeSuperpostion || Processor is RecursionReduceNoise)
+            if (Processor is MultiframeSuperposition || Processor is RecursionReduceNoise)
             {
                 // The native module is re-initialised only when a flag or an enabled stage's
                 // coefficient differs. Otherwise ret stays true and the previous native state is
@@ -280,9 +280,9 @@ namespace IMG.Process
     /// <summary>
     /// 船上的图像处理员
     /// </summary>
-    class MultiframeSuperpostion : ProcessingImage<ushort>
+    class MultiframeSuperposition : ProcessingImage<ushort>
     {
-        private uint[] SuperPostionedBuffer;
+        private uint[] SuperPositionedBuffer;
         private ushort[][] PrevFramesBuffer;
         private int MaxFrame;
 
@@ -294,7 +294,7 @@ namespace IMG.Process
         {
             if (frameIndex == 0)
             {
-                Array.Clear(SuperPostionedBuffer, 0, SuperPostionedBuffer.Length);
+                Array.Clear(SuperPositionedBuffer, 0, SuperPositionedBuffer.Length);
             }
 
             // Once the ring is full, the oldest frame is subtracted from the running sum. This
@@ -303,7 +303,7 @@ namespace IMG.Process
             {
                 Parallel.For(0, data.Length, delegate(int index)
                 {
-                    SuperPostionedBuffer[index] -= PrevFramesBuffer[frameIndex % MaxFrame][index];
+                    SuperPositionedBuffer[index] -= PrevFramesBuffer[frameIndex % MaxFrame][index];
                 });
             }
 
@@ -315,16 +315,16 @@ namespace IMG.Process
             {
                 Parallel.For(0, data.Length, delegate(int index)
                 {
-                    SuperPostionedBuffer[index] += data[index];
-                    data[index] = Convert.ToUInt16(SuperPostionedBuffer[index] / maxFrames);
+                    SuperPositionedBuffer[index] += data[index];
+                    data[index] = Convert.ToUInt16(SuperPositionedBuffer[index] / maxFrames);
                 });
             }
             else
             {
                 Parallel.For(0, data.Length, delegate(int index)
                 {
-                    SuperPostionedBuffer[index] += data[index];
-                    data[index] = Convert.ToUInt16(SuperPostionedBuffer[index] / MaxFrame);
+                    SuperPositionedBuffer[index] += data[index];
+                    data[index] = Convert.ToUInt16(SuperPositionedBuffer[index] / MaxFrame);
                 });
             }
 

@@ -166,7 +166,7 @@ namespace IMG.Process
             return result;
         }
 
-        public void ResetCorrectionOpotion()
+        public void ResetCorrectionOption()
         {
             if (CorrectionProcessor != null)
             {
