@@ -752,35 +752,35 @@ namespace IMG
         {
             double width = xImageView.ActualWidth;
             double height = xImageView.ActualHeight;
-            int m_imagewidth = m_width;
-            int m_imageheight = m_height;
+            int imageWidth = m_width;
+            int imageHeight = m_height;
 
             if (!m_bMouseIn || (int)width == 0)
                 return false;
             ///MouseUp is different at different rotation status.
             if ((int)m_curAngle == 90 || (int)m_curAngle == 270)
             {
-                m_imagewidth = m_height;
-                m_imageheight = m_width;
+                imageWidth = m_height;
+                imageHeight = m_width;
             }
 
             // The position is taken relative to xImageView, so the zoom, pan and mirror in its
             // RenderTransform are already undone. Only the rotation baked into the bitmap is left
             // to handle.
             Point p = System.Windows.Input.Mouse.GetPosition(xImageView);
-            int left = System.Convert.ToInt32(Math.Floor(p.X * m_imagewidth / width));
-            int top = System.Convert.ToInt32(Math.Floor(p.Y * m_imageheight / height));
+            int left = System.Convert.ToInt32(Math.Floor(p.X * imageWidth / width));
+            int top = System.Convert.ToInt32(Math.Floor(p.Y * imageHeight / height));
             
             // Clamping makes a pointer just past the image edge read the border pixel, so the
             // index never leaves the buffer.
             if (left < 0)
                 left = 0;
-            else if (left >= m_imagewidth)
-                left = m_imagewidth - 1;
+            else if (left >= imageWidth)
+                left = imageWidth - 1;
             if (top < 0)
                 top = 0;
-            else if (top >= m_imageheight)
-                top = m_imageheight - 1;
+            else if (top >= imageHeight)
+                top = imageHeight - 1;
 
             // Maps the pixel in the rotated bitmap back to the unrotated buffer. WPF turns
             // positive angles clockwise, so for a 1000x800 frame at 90 degrees, displayed pixel

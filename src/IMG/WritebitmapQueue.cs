@@ -87,8 +87,8 @@ namespace IMG
         /// <summary>
         /// Update raw image buffer to the screen display bitmap
         /// </summary>
-        /// <param name="mRawData"></param>
-        public void UpdateData(byte[] mRawData, int width, int height)
+        /// <param name="rawData"></param>
+        public void UpdateData(byte[] rawData, int width, int height)
         {
             // The index advances before the null check, so the alternation continues even while
             // the bitmaps are missing.
@@ -96,7 +96,7 @@ namespace IMG
             WriteBitmapIndex = ((WriteBitmapIndex + 1) % 2);
             if (mWriteBitmap == null) return;
 
-            AImageCompress.TPicRegion src = new AImageCompress.TPicRegion() { stride = width, height = height, width = width, pdata =mRawData };
+            AImageCompress.TPicRegion src = new AImageCompress.TPicRegion() { stride = width, height = height, width = width, pdata =rawData };
             compressor.PicZoom(ref dstRegion, src);
 
             // BackBuffer may only be written between Lock and Unlock. Its rows may be padded, so

@@ -322,20 +322,20 @@ namespace iDetector
                 CalcFpsTimer.TimerInterval = 2000;
             }
 
-            long mElapsedMillseconds = mFrameRateWatch.ElapsedMilliseconds;
+            long elapsedMilliseconds = mFrameRateWatch.ElapsedMilliseconds;
 
             if (this.Frames > this.mStartFrameNumber)
             {
                 // Frames is a uint counter that can wrap. Example: 120 frames since the last tick
                 // over 2000 ms gives "60.00 f/s".
-                this.FPS = ((this.Frames - this.mStartFrameNumber) * 1000.0 / mElapsedMillseconds).ToString("F2") + " f/s";
+                this.FPS = ((this.Frames - this.mStartFrameNumber) * 1000.0 / elapsedMilliseconds).ToString("F2") + " f/s";
             }
             else if (this.Frames < this.mStartFrameNumber)
             {
                 // The counter wrapped past uint.MaxValue since the last tick, so the count is
                 // taken across the wrap. The uint sum itself wraps and only the final difference
                 // is used.
-                this.FPS = ((this.Frames + (uint)uint.MaxValue - this.mStartFrameNumber) * 1000.0 / mElapsedMillseconds).ToString("F2") + " f/s";
+                this.FPS = ((this.Frames + (uint)uint.MaxValue - this.mStartFrameNumber) * 1000.0 / elapsedMilliseconds).ToString("F2") + " f/s";
             }
             else
             {
@@ -725,10 +725,10 @@ namespace iDetector
             // The estimate is the pixel data at 2 bytes per pixel plus 2048 bytes per frame, each
             // divided by 1024 twice. Example: 100 frames of 3072x3072 give 1800 + 1 = 1801. This
             // sum is compared directly with the free space reported for the target disk.
-            int expectedKbytes = (int)((long)mCine.FrameCount * mCine.ImgHeight * ImgWidth * 2 / 1024 / 1024);
-            int expectedKbytes2 = (int)Math.Ceiling(mCine.FrameCount * 2048.0 / 1024 / 1024);
-            long actualKbytes = Utility.GetDiskFreeSpace(Utility.GetDiskName(para.filePath));
-            if (actualKbytes < expectedKbytes + expectedKbytes2)
+            int expectedMbytes = (int)((long)mCine.FrameCount * mCine.ImgHeight * ImgWidth * 2 / 1024 / 1024);
+            int expectedMbytes2 = (int)Math.Ceiling(mCine.FrameCount * 2048.0 / 1024 / 1024);
+            long actualMbytes = Utility.GetDiskFreeSpace(Utility.GetDiskName(para.filePath));
+            if (actualMbytes < expectedMbytes + expectedMbytes2)
             {
                 MessageBox.Show("No enough space!");
                 return;
@@ -1265,13 +1265,13 @@ namespace iDetector
                 // F6 opens the dialog with the current window values. Choosing auto restarts the
                 // 400 ms re-fit timer. Manual values stop it so they are not overwritten by the
                 // next frame.
-                SetWinWidthAndWinLevelWnd focusSetter = new SetWinWidthAndWinLevelWnd(ImageView.WinWidth, ImageView.WinLevel, !AutoAdjustWLWWTimer.IsTimerStoped);
-                focusSetter.ShowDialog();
-                if (focusSetter.IsCancel)
+                SetWinWidthAndWinLevelWnd windowSetter = new SetWinWidthAndWinLevelWnd(ImageView.WinWidth, ImageView.WinLevel, !AutoAdjustWLWWTimer.IsTimerStoped);
+                windowSetter.ShowDialog();
+                if (windowSetter.IsCancel)
                 {
                     return;
                 }
-                if (focusSetter.EnableAutoAdjust)
+                if (windowSetter.EnableAutoAdjust)
                 {
                     if (AutoAdjustWLWWTimer.IsTimerStoped)
                     {
@@ -1281,7 +1281,7 @@ namespace iDetector
                 else
                 {
                     AutoAdjustWLWWTimer.Stop();
-                    ImageView.SetWindowAndPaint(focusSetter.WW, focusSetter.WL);
+                    ImageView.SetWindowAndPaint(windowSetter.WW, windowSetter.WL);
                 }
             }
             base.OnKeyDown(e);

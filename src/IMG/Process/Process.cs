@@ -200,9 +200,9 @@ namespace IMG.Process
                 if ((prevIndex != 0 || (prevIndex == 0 && frameIndex == prevIndex + 1)) && mHasPostProcessModule == 0)
                 {
                     //算法处理
-                    using (MemLock mHandle = new MemLock(imgData))
+                    using (MemLock handle = new MemLock(imgData))
                     {
-                        IntPtr imgPtr = mHandle.Addr();
+                        IntPtr imgPtr = handle.Addr();
                         PostProcess.DoDynamicProcessingByPreviousFrames(imgPtr, imgPtr);
                     }
                 }
