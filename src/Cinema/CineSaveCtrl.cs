@@ -290,7 +290,7 @@ namespace Cinema
                 // a 0-byte header, 1024 fits and the cap is 1022. The per-frame product is int
                 // arithmetic.
                 uint maxCount = (uint)(mCineSave.GetMaxFileSize() / (ulong)(mSrcParams.ImgWidth * mSrcParams.ImgHeight * 2 + mCineSave.ImageHeaderSize()) - 2);
-                frameCount = (uint)Math.Min(frameCount, maxCount);
+                frameCount = Math.Min(frameCount, maxCount);
                 int startIndex = (mRangePara.startIndex < 0) ? 0 : mRangePara.startIndex;
                 // Here the end index is inclusive, so 1 is added, unless it reaches the capped
                 // count.
@@ -376,7 +376,7 @@ namespace Cinema
 
                 uint frameCount = (uint)mSrcParams.FrameCount;
                 uint maxCount = (uint)(mCineSave.GetMaxFileSize() / (ulong)(mSrcParams.ImgWidth * mSrcParams.ImgHeight * 2 + mCineSave.ImageHeaderSize()) - 2);
-                frameCount = (uint)Math.Min(frameCount, maxCount);
+                frameCount = Math.Min(frameCount, maxCount);
                 int startIndex = (mRangePara.startIndex < 0) ? 0 : mRangePara.startIndex;
                 int endIndex = mRangePara.endIndex >= frameCount ? (int)frameCount
                                                                  : (mRangePara.endIndex + 1);

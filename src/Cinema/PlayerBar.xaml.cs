@@ -109,7 +109,7 @@ namespace Cinema
         private void ResumeState()
         {
             PlayBtn.IsChecked = false;
-            (PlayBtn as System.Windows.Controls.Primitives.ToggleButton).Content = "Play";
+            PlayBtn.Content = "Play";
         }
 
         protected override void OnMouseLeave(MouseEventArgs e)
@@ -144,7 +144,7 @@ namespace Cinema
 			// already caused the reset.
 			if (PlayBtn.IsChecked == true && PlayBtn.IsChecked != null)
 			{
-				(PlayBtn as System.Windows.Controls.Primitives.ToggleButton).Content = "Play";
+				PlayBtn.Content = "Play";
 				PlayBtn.IsChecked = false;
 			}
 		}

@@ -19,8 +19,8 @@ namespace IMG
     public partial class ImageList : UserControl
     {
         #region  Fields define
-        const double DPIX = (double)96;
-        const double DPIY = (double)96;
+        const double DPIX = 96;
+        const double DPIY = 96;
         /// <summary>
         /// Static counter, so each ImageList instance opens its own map file index and instances do
         /// not share one shared-memory area.

@@ -69,15 +69,15 @@ namespace IMG
                 {
                     if (nGap == 0)
                     {
-                        widthtemp += (double)(nViewWidth * nAfeSize) / (double)nWidth;
+                        widthtemp += nViewWidth * nAfeSize / nWidth;
                     }
                     else if (i == 0 || i == nLoop)
                     {
-                        widthtemp += (double)(nViewWidth * nGap) / (double)nWidth;
+                        widthtemp += nViewWidth * nGap / nWidth;
                     }
                     else
                     {
-                        widthtemp += (double)(nViewWidth * nAfeSize) / (double)nWidth;
+                        widthtemp += nViewWidth * nAfeSize / nWidth;
                     }
                     // No line is drawn after the last column.
                     if (i != nLoop)
@@ -153,15 +153,15 @@ namespace IMG
                 {
                     if (nGateEdge==0)
                     {
-                        heighttemp += (double)(nViewHeight * nGateSize) / (double)nHeight;
+                        heighttemp += nViewHeight * nGateSize / nHeight;
                     }
                     else if ( i==0 || i==nLoop)
                     {
-                        heighttemp += (double)(nViewHeight * nGateEdge) / (double)nHeight;
+                        heighttemp += nViewHeight * nGateEdge / nHeight;
                     }
                     else
                     {
-                        heighttemp += (double)(nViewHeight * nGateSize) / (double)nHeight;
+                        heighttemp += nViewHeight * nGateSize / nHeight;
                     }
                     if (i != nLoop)
                     {

@@ -335,7 +335,7 @@ namespace iDetector
                 // The counter wrapped past uint.MaxValue since the last tick, so the count is
                 // taken across the wrap. The uint sum itself wraps and only the final difference
                 // is used.
-                this.FPS = ((this.Frames + (uint)uint.MaxValue - this.mStartFrameNumber) * 1000.0 / elapsedMilliseconds).ToString("F2") + " f/s";
+                this.FPS = ((this.Frames + uint.MaxValue - this.mStartFrameNumber) * 1000.0 / elapsedMilliseconds).ToString("F2") + " f/s";
             }
             else
             {
@@ -1456,7 +1456,7 @@ namespace iDetector
             DynamicRect rect = sender as DynamicRect;
             rect.Selected();
             // IndexOf returns -1 for an element that is not in the list.
-            SelectedRectIndex = RectList.IndexOf(sender as DynamicRect);
+            SelectedRectIndex = RectList.IndexOf(rect);
             LastSelectedRect = rect;
         }        
 

@@ -68,7 +68,7 @@ namespace iDetector
             ROIViewPath.Stroke = SelectedColor;
             this.Children.Add(ROIViewPath);
 
-            ROIRectGeometry.Rect = new Rect(0, 0, 0, 0); ;
+            ROIRectGeometry.Rect = new Rect(0, 0, 0, 0);
 
             mStartPosToImageView = startPosToImageView;
             mBaseImageViewWidth = phyViewWidth;
@@ -158,7 +158,7 @@ namespace iDetector
         public override void Init(Point startPosToImageView, double phyViewWidth, double phyViewHeight)
         {
             base.Init(startPosToImageView, phyViewWidth, phyViewHeight);
-            AnnotationLabel = new Label { Foreground = Brushes.White }; ;
+            AnnotationLabel = new Label { Foreground = Brushes.White };
             LabelFontSize = AnnotationLabel.FontSize;
             this.Children.Add(AnnotationLabel);
         }

@@ -80,8 +80,8 @@ namespace iDetector
             SNRValue.Content = "0";
             StartPos.Content = "(0, 0)";
             EndPos.Content = "(0, 0)";
-            ROIWidth.Content = Math.Abs(0);
-            ROIHeight.Content = Math.Abs(0);
+            ROIWidth.Content = 0;
+            ROIHeight.Content = 0;
         }
 
 

@@ -32,7 +32,7 @@ namespace iDetector
 
         public bool EnableAutoAdjust
         {
-            get { return xAutoAdjust.IsChecked == true ? true : false; }
+            get { return xAutoAdjust.IsChecked == true; }
             set { xAutoAdjust.IsChecked = value; }
         }
 

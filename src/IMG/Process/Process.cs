@@ -260,7 +260,7 @@ namespace IMG.Process
                 return false;
             }
 
-            bool ret = false; ;
+            bool ret = false;
             if (1 == data)
             {
                 return true;

@@ -144,7 +144,7 @@ namespace IMG.Process
             {
                 return 0;
             }
-            eachFrameSize = param.nImgHeight * param.nImgWidth * 2; ;
+            eachFrameSize = param.nImgHeight * param.nImgWidth * 2;
             if (DenoiseProcessor != null)
             {
                 // The denoiser is resized before the cache is reset, so its buffers match the
