@@ -523,8 +523,7 @@ namespace iDetector
             // already stored are dropped.
             if (mEnableCine && mCine != null)
             {
-                int frames = mCine.MaxFrameCount;
-                mCine = new Cinema.CineBuffer(frames, imgWidth, imgHeight);
+                mCine = new Cinema.CineBuffer(mCine.MaxFrameCount, imgWidth, imgHeight);
             }
             ImageListPanel.InitImageParam(width, height, 2, nFrames);
         }
@@ -733,25 +732,19 @@ namespace iDetector
                 MessageBox.Show("No enough space!");
                 return;
             }
-            string tmpFilePath;
             // While the processor is running, its output file is closed first so the saver can
             // read the temporary cine file.
             if (mProcessProxy != null && mProcessProxy.IsProcessing)
             {
-                tmpFilePath = mCinemaFilePath;
                 mProcessProxy.CloseFileForSave();
-            }
-            else
-            {
-                tmpFilePath = mCinemaFilePath;
             }
             // Saving runs synchronously on the caller's thread. The save controller is discarded
             // afterwards, whatever the result.
-            if (mCine != null && File.Exists(tmpFilePath))
+            if (mCine != null && File.Exists(mCinemaFilePath))
             {
                 mCineSaveCtrl = new Cinema.CineSaveCtrl(para.filePath, para.SaveToOneFile);
 
-                mCineSaveCtrl.SetMultiDataSource(tmpFilePath, para, mCine);
+                mCineSaveCtrl.SetMultiDataSource(mCinemaFilePath, para, mCine);
                 Cinema.save_error ret = mCineSaveCtrl.StartSave();
                 if (ret != Cinema.save_error.OK)
                 {
@@ -926,8 +919,7 @@ namespace iDetector
             // rebuilds it and discards old frames.
             if (AcqImgWidth != mCine.ImgWidth || AcqImgHeight != mCine.ImgHeight)
             {
-                int frames = mCine.MaxFrameCount;
-                mCine = new Cinema.CineBuffer(frames, AcqImgWidth, AcqImgHeight);
+                mCine = new Cinema.CineBuffer(mCine.MaxFrameCount, AcqImgWidth, AcqImgHeight);
             }            
             if (!mCine.StartWrite(mCinemaFilePath))
             {
@@ -1259,8 +1251,7 @@ namespace iDetector
 
         protected override void OnKeyDown(KeyEventArgs e)
         {
-            Key k = e.Key;
-            if (k == Key.F6)
+            if (e.Key == Key.F6)
             {
                 // F6 opens the dialog with the current window values. Choosing auto restarts the
                 // 400 ms re-fit timer. Manual values stop it so they are not overwritten by the
@@ -1431,8 +1422,7 @@ namespace iDetector
         /// </summary>
         private void MonitorKeyDown(object sender, KeyEventArgs e)
         {
-            Key k = e.Key;
-            switch (k)
+            switch (e.Key)
             {
                 case Key.Delete:
                     RemoveRectElement(SelectedRectIndex);
