@@ -1,3 +1,4 @@
+using BitMiracle.LibTiff.Classic;
 using iDetector;
 using System;
 using System.Linq;
@@ -104,18 +105,18 @@ namespace Cinema
             }
 
             image = new TelmeNiaImageData(imgWidth, imgHeight, 2);
-            // Keys 256, 257 and 258 carry width, height and the value 16 as integer parameters
-            // written with each frame.
+            // The TIFF tags of width, height and bits (256, 257 and 258) carry width, height and the
+            // value 16 as integer parameters written with each frame.
             image.Params = new TelmeNiaVariantMapItem[3];
-            image.Params[0] = new TelmeNiaVariantMapItem() { nMapKey = 256 };
+            image.Params[0] = new TelmeNiaVariantMapItem() { nMapKey = (int)TiffTag.IMAGEWIDTH };
             image.Params[0].varMapVal.vt = TELMENIA_VAR_TYPE.TELMENIA_VAR_INT;
             image.Params[0].varMapVal.val.nVal = imgWidth;
 
-            image.Params[1] = new TelmeNiaVariantMapItem() { nMapKey = 257 };
+            image.Params[1] = new TelmeNiaVariantMapItem() { nMapKey = (int)TiffTag.IMAGELENGTH };
             image.Params[1].varMapVal.vt = TELMENIA_VAR_TYPE.TELMENIA_VAR_INT;
             image.Params[1].varMapVal.val.nVal = imgHeight;
 
-            image.Params[2] = new TelmeNiaVariantMapItem() { nMapKey = 258 };
+            image.Params[2] = new TelmeNiaVariantMapItem() { nMapKey = (int)TiffTag.BITSPERSAMPLE };
             image.Params[2].varMapVal.vt = TELMENIA_VAR_TYPE.TELMENIA_VAR_INT;
             image.Params[2].varMapVal.val.nVal = 16;
             totalFrameNumber = mReader.InitParas(srcPath, imgWidth, imgHeight);

@@ -721,11 +721,11 @@ namespace iDetector
                 MessageBox.Show("No source image!");
                 return;
             }
-            // The estimate is the pixel data at 2 bytes per pixel plus 2048 bytes per frame, each
-            // divided by 1024 twice. Example: 100 frames of 3072x3072 give 1800 + 1 = 1801. This
+            // The estimate is the pixel data at 2 bytes per pixel plus the 2048-byte parameter
+            // block of each frame, each divided by 1024 twice. Example: 100 frames of 3072x3072 give 1800 + 1 = 1801. This
             // sum is compared directly with the free space reported for the target disk.
             int expectedMbytes = (int)((long)mCine.FrameCount * mCine.ImgHeight * ImgWidth * 2 / 1024 / 1024);
-            int expectedMbytes2 = (int)Math.Ceiling(mCine.FrameCount * 2048.0 / 1024 / 1024);
+            int expectedMbytes2 = (int)Math.Ceiling((double)mCine.FrameCount * Cinema.CineFile.ParamsSize / 1024 / 1024);
             long actualMbytes = Utility.GetDiskFreeSpace(Utility.GetDiskName(para.filePath));
             if (actualMbytes < expectedMbytes + expectedMbytes2)
             {
