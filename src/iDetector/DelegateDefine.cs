@@ -18,7 +18,7 @@ namespace Cinema
         Player_StepBackward,
         Player_FastPlay,
         Player_SlowPlay,
-        Player_Goto, //Í¨Öª²¥·ÅÏß³Ì²¥·ÅÖ¸¶¨Ö¡
+        Player_Goto, //通知播放线程播放指定帧
     }
 
     public delegate void PlayerEventHandler(Enum_PlayerEvent enm_event);
