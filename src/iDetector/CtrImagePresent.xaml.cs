@@ -722,8 +722,9 @@ namespace iDetector
                 return;
             }
             // The estimate is the pixel data at 2 bytes per pixel plus the 2048-byte parameter
-            // block of each frame, each divided by 1024 twice. Example: 100 frames of 3072x3072 give 1800 + 1 = 1801. This
-            // sum is compared directly with the free space reported for the target disk.
+            // block of each frame, each divided by 1024 twice. Example: 100 frames of 3072x3072
+            // give 1800 + 1 = 1801. This sum is compared directly with the free space reported
+            // for the target disk.
             int expectedMbytes = (int)((long)mCine.FrameCount * mCine.ImgHeight * ImgWidth * 2 / 1024 / 1024);
             int expectedMbytes2 = (int)Math.Ceiling((double)mCine.FrameCount * Cinema.CineFile.ParamsSize / 1024 / 1024);
             long actualMbytes = Utility.GetDiskFreeSpace(Utility.GetDiskName(para.filePath));
